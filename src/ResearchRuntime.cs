@@ -154,7 +154,7 @@ namespace UngodlyDNOResearch
             int stackable = 0;
             foreach (ResearchEntry e in session.Ordered)
             {
-                if (e.Categories != ResearchCategories.None) stackable++;
+                if (e.Categories != StackCategory.None) stackable++;
             }
             ResearchPlugin.Log.LogInfo("[Session] " + session.Origin + ": " + session.Ordered.Count + " research items, " + stackable + " with stackable unit/structure effects, " + session.Levels.Count + " completed, mastery level " + session.Mastery.CurrentLevel + ".");
         }
