@@ -337,7 +337,7 @@ namespace UngodlyDNOResearch
         {
             // The first hook given names the report line; a transpiler-only patch is named after
             // its transpiler.
-            string hookName = prefix != null ? prefix.methodName : postfix != null ? postfix.methodName : transpiler != null ? transpiler.methodName : "?";
+            string hookName = prefix != null ? prefix.method.Name : postfix != null ? postfix.method.Name : transpiler != null ? transpiler.method.Name : "?";
             // A missing target counts as a failure, but the install carries on.
             if (target == null)
             {

@@ -180,7 +180,8 @@ namespace Systems.InputSystems
 
         protected override void OnUpdate()
         {
-            UpdateCameraZoom();
+            // A game built without the old input manager does not read the wheel through Input.
+            if (Engine.InputEnabled) UpdateCameraZoom();
             HandleClick();
         }
 
