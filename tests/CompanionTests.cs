@@ -150,18 +150,20 @@ namespace UngodlyDNOResearch.Tests
                 Booted.Run("research 4", "wait 11");
                 const string scaled = "price food 180, gold 30";
                 Assert.Contains(Booted.Run("show"), l => l.Contains("Drill Sergeants  [Lv 1 -> 2]") && l.Contains(scaled));
-                RStats.Errors += RConfig.ErrorFallbackThreshold.Value - 1;
-                Booted.Run("wait 1");
+                // A stuck game job makes the engine's every frame fail: about 30 errors per 0.5 s check.
+                RConfig.ErrorFallbackThreshold.Value = 60;
+                Booted.Run("jobfault on", "wait 1");
                 Assert.False(ResearchRuntime.Faulted);
-                RStats.Errors += RConfig.ErrorFallbackThreshold.Value;
+                RConfig.ErrorFallbackThreshold.Value = 25;
                 Booted.Run("wait 1");
                 Assert.True(ResearchRuntime.Faulted);
+                Booted.Run("jobfault off", "wait 1");
                 Assert.Contains(Booted.Run("show"), l => l.StartsWith("  [4] Drill Sergeants |") && l.Contains("price food 120, gold 20"));
                 Booted.Run("key F9", "click Status", "click Clear faults", "key F9", "wait 1");
                 Assert.False(ResearchRuntime.Faulted);
                 Assert.Contains(Booted.Run("show"), l => l.Contains("Drill Sergeants  [Lv 1 -> 2]") && l.Contains(scaled));
             }
-            finally { Booted.Defaults(); }
+            finally { Booted.Run("jobfault off"); Booted.Defaults(); }
         }
     }
 }

@@ -224,7 +224,13 @@ namespace Utility.NativeContainers
 {
     public static class SharedNativeContainersUtility
     {
-        // Would wait for the jobs that use the container; there are no jobs here.
-        public static void CompleteDependencies<T>(SystemBase system) where T : struct { }
+        // The name of a job that never completes (the host's `jobfault on`), else null.
+        public static string StuckJob;
+
+        // Would wait for the jobs that use the container; there are no jobs here unless one is stuck.
+        public static void CompleteDependencies<T>(SystemBase system) where T : struct
+        {
+            if (StuckJob != null) throw new System.InvalidOperationException("The job " + StuckJob + " still writes to " + typeof(T).Name + ".");
+        }
     }
 }

@@ -13,6 +13,7 @@ using GameStandIn;
 using Systems.GameStateSystems.GameState;
 using UngodlyDNO;
 using UngodlyDNOResearch;
+using Utility.NativeContainers;
 using UnityEngine;
 
 namespace Host
@@ -153,6 +154,9 @@ namespace Host
                     Engine.ResetPlayerLoop();
                     GameWorld.InstallLoop();
                     Engine.RunFrame();
+                    return true;
+                case "jobfault":
+                    SharedNativeContainersUtility.StuckJob = w[1] == "on" ? "ResearchProgressJob" : null;
                     return true;
                 case "ai":
                     if (!_withAi) output.Add("the AI plug-in is not loaded (start with --with-ai)");

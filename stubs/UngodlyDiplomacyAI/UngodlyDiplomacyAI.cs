@@ -17,6 +17,14 @@ namespace UngodlyDNO
                     new AcceptableValueRange<float>(1f, 20f)));
             Logger.LogInfo("Ungodly Diplomacy AI 3.1.0 loaded.");
         }
+
+        // Its window keeps the cursor free while open, over the game's cursor system.
+        void LateUpdate()
+        {
+            if (!UngodlyGui.Open) return;
+            Cursor.lockState = CursorLockMode.None;
+            Cursor.visible = true;
+        }
     }
 
     public static class UngodlyConfig
