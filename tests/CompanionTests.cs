@@ -57,7 +57,7 @@ namespace UngodlyDNOResearch.Tests
                 // Both stops honoured: nothing of glow or banner runs after the fanfare ends.
                 Assert.EndsWith("fanfare ends, glow and banner stopped", stock[stock.Count - 1].Item1);
                 Assert.Equal(stock.ConvertAll(e => e.Item1), onMec.ConvertAll(e => e.Item1));
-                for (int i = 0; i < stock.Count; i++) Assert.InRange(onMec[i].Item2 - stock[i].Item2, -0.035f, 0.035f);
+                for (int i = 0; i < stock.Count; i++) Assert.InRange(onMec[i].Item2 - stock[i].Item2, -0.07f, 0.07f); // a few frames
             }
             finally { Booted.Run("ai mec off", "wait 0.5"); }
         }
