@@ -136,6 +136,7 @@ namespace UngodlyDNOResearch
             session.Mastery.OnLevelUp += delegate(int level)
             {
                 ResearchPlugin.Log.LogInfo("[Mastery] Research Mastery reached level " + level + ".");
+                SetMasteryBonuses(level);
                 RGui.PushToast("Research Mastery " + level, MasteryBonusText(), true);
             };
             session.Mastery.OnMaxLevel += delegate
@@ -581,9 +582,14 @@ namespace UngodlyDNOResearch
                 mastery.AddExperience(xp, false);
             }
 
+            SetMasteryBonuses(mastery.CurrentLevel);
+        }
+
+        private static void SetMasteryBonuses(int masteryLevel)
+        {
             // Mastery level 1 gives no bonus. At 0.05 speed per level, level 5 gives 0.2, which
             // the configured maximum may then cut.
-            int bonusLevels = mastery.CurrentLevel - 1;
+            int bonusLevels = masteryLevel - 1;
             bool enabled = RConfig.MasteryEnabled.Value && Active;
             MasterySpeedBonus = enabled ? Math.Min(RConfig.MasterySpeedPerLevel.Value * bonusLevels, RConfig.MasteryMaxSpeedBonus.Value) : 0d;
             MasteryDiscount = enabled ? Math.Min(RConfig.MasteryDiscountPerLevel.Value * bonusLevels, RConfig.MasteryMaxDiscount.Value) : 0d;

@@ -43,7 +43,9 @@ namespace UngodlyDNOResearch.Tests
                 StackingTests.SetLevel(1, 2); // 90 XP
                 Booted.Run("research 4", "wait 11"); // +40
                 Assert.Equal((2, 1, 0), (m.CurrentLevel, ups, maxed));
-                Assert.Single(Booted.Run("screen"), l => l.Contains("Research Mastery 2"));
+                List<string> screen = Booted.Run("screen");
+                Assert.Single(screen, l => l.Contains("Research Mastery 2"));
+                Assert.Contains(screen, l => l.Contains("Research speed +2% | repeat discount -1% | stacking potency +1%"));
                 StackingTests.SetLevel(1, 3); // 150 + 40 = 190 XP
                 Booted.Run("research 4", "wait 14"); // +50 reaches the 210 of level 3
                 Assert.Equal((3, 2, 1), (m.CurrentLevel, ups, maxed));
