@@ -239,7 +239,8 @@ namespace UngodlyDNOResearch
             // The effect maps are built in OnStartRunning; hook right after the build call.
             _mapHook = AccessTools.Method(typeof(ResearchRuntime), nameof(ResearchRuntime.OnEffectMapsBuilt));
             _mapBuilder = AccessTools.Method(typeof(ResearchSystem), "UpdateObjectResearchMap");
-            Patch(harmony, AccessTools.Method(typeof(ResearchSystem), "OnStartRunning"), transpiler: H(nameof(StartRunningTranspiler)));
+            MethodInfo startRunning = AccessTools.Method(typeof(ResearchSystem), "OnStartRunning");
+            Patch(harmony, startRunning, transpiler: H(nameof(StartRunningTranspiler)));
             // Read straight after the transpiler pass, because any later Patch call resets the
             // counter.
             MapHookSites = _passSites;
@@ -247,7 +248,8 @@ namespace UngodlyDNOResearch
             // per start, so the builder gets a postfix instead.
             if (MapHookSites != 1)
             {
-                // No unique call site: hook the builder itself instead.
+                // No unique call site: take the inserted hooks out and hook the builder itself instead.
+                if (MapHookSites > 1) harmony.Unpatch(startRunning, HarmonyPatchType.Transpiler, harmony.Id);
                 MapHookFallback = true;
                 Report.Add($"INFO     OnStartRunning call site not unique ({MapHookSites}): using a postfix on UpdateObjectResearchMap instead");
                 Patch(harmony, _mapBuilder, postfix: H(nameof(ObjectResearchMapPostfix)));
