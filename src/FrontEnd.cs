@@ -189,7 +189,7 @@ namespace UngodlyDNOResearch
             // check is skipped.
             if (source != FrontEndSource.PlayerLoop) EnsureLoopHook();
 
-            try { if (!Timing.IsRunning(WatcherHandle)) { WatcherHandle = Timing.RunCoroutine(ResearchRuntime.WatchLoop(), Segment.RealtimeUpdate, "UngodlyResearchWatcher"); ResearchPlugin.Log.LogWarning("[FrontEnd] The MEC Pro watcher was not running and has been restarted."); } }
+            try { if (!Timing.IsRunning(WatcherHandle)) { WatcherHandle = Timing.RunCoroutine(ResearchRuntime.WatchLoop(), Segment.RealtimeUpdate, ResearchRuntime.WatcherTag); ResearchPlugin.Log.LogWarning("[FrontEnd] The MEC Pro watcher was not running and has been restarted."); } }
             catch (Exception ex) { ResearchPlugin.Log.LogWarning("[FrontEnd] Could not restart the MEC Pro watcher: " + ex.Message); }
             float elapsed = Time.realtimeSinceStartup - _startTime;
 

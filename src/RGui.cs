@@ -425,8 +425,8 @@ namespace UngodlyDNOResearch
 
             GUI.DrawTexture(new Rect(0, 0, _rect.width, HeaderHeight), _texHeader);
             GUI.DrawTexture(new Rect(0, HeaderHeight - 2f, _rect.width, 2f), _texAccent);
-            GUI.Label(new Rect(16f, 6f, _rect.width - 180f, 28f), "Ungodly Diplomacy Research  v1.2.0", _title);
-            GUI.Label(new Rect(16f, 33f, _rect.width - 180f, 20f), "Ungodly madly vastly enhanced, advanced, and improved  -  by JalvaRix (MelvaTec)", _subtitle);
+            GUI.Label(new Rect(16f, 6f, _rect.width - 180f, 28f), ResearchPlugin.PluginName + "  v" + ResearchPlugin.Version, _title);
+            GUI.Label(new Rect(16f, 33f, _rect.width - 180f, 20f), "Ungodly madly vastly enhanced, advanced, and improved  -  by " + ResearchPlugin.Author, _subtitle);
 
             if (GUI.Button(new Rect(_rect.width - 156f, 14f, 140f, 30f), "Close  (" + RConfig.MenuKey.Value + ")", _button))
             {
@@ -932,7 +932,7 @@ namespace UngodlyDNOResearch
         {
             var session = ResearchRuntime.Session;
             Section("Mod");
-            Row("Version", "Ungodly Diplomacy Research 1.2.0 by JalvaRix (MelvaTec)");
+            Row("Version", ResearchPlugin.PluginName + " " + ResearchPlugin.Version + " by " + ResearchPlugin.Author);
             Row("State", ResearchRuntime.Faulted ? "FAULTED - original research rules running (use Clear faults)" : RConfig.ModEnabled.Value ? "ACTIVE" : "OFF (Mod Enabled is off) - original research rules running");
 
             Section("Mission");

@@ -8,7 +8,7 @@ using UnityEngine;
 namespace UngodlyDNOResearch
 {
 	[BepInPlugin(Guid, PluginName, Version)]
-	[BepInDependency("com.jalvarix.ungodlydiplomacyai", BepInDependency.DependencyFlags.SoftDependency)]
+	[BepInDependency(AiBridge.AiGuid, BepInDependency.DependencyFlags.SoftDependency)]
 	public sealed class ResearchPlugin : BaseUnityPlugin
 	{
 		public const string Guid = "com.jalvarix.ungodlydiplomacyresearch";
@@ -41,7 +41,7 @@ namespace UngodlyDNOResearch
 			_harmony = new Harmony(Guid);
 			RPatches.Apply(_harmony);
 
-			FrontEnd.WatcherHandle = Timing.RunCoroutine(ResearchRuntime.WatchLoop(), Segment.RealtimeUpdate, "UngodlyResearchWatcher");
+			FrontEnd.WatcherHandle = Timing.RunCoroutine(ResearchRuntime.WatchLoop(), Segment.RealtimeUpdate, ResearchRuntime.WatcherTag);
 			FrontEnd.Initialize();
 			Log.LogInfo(PluginName + " " + Version + " by " + Author + " loaded - ungodly madly vastly enhanced, advanced, and improved repeatable research, cost scaling, Research Mastery and coroutines. Press " + RConfig.MenuKey.Value + " for settings.");
 			if (AiBridge.Present)

@@ -302,7 +302,7 @@ namespace UngodlyDNOResearch
                 HarmonyMethod transpiler = H(nameof(ScrollTranspiler));
                 // Ordered after the AI mod, so its transpilers have already run and any
                 // filtered-delta calls they add are there to be wrapped.
-                transpiler.after = new[] { "com.jalvarix.ungodlydiplomacyai" };
+                transpiler.after = new[] { AiBridge.AiGuid };
                 // Sites are counted only when the patch went in.
                 if (Patch(harmony, method, transpiler: transpiler)) ScrollSites += _passSites;
             }
@@ -327,7 +327,7 @@ namespace UngodlyDNOResearch
         private static HarmonyMethod AfterAi(Type owner, string name)
         {
             HarmonyMethod method = new HarmonyMethod(owner, name);
-            method.after = new[] { "com.jalvarix.ungodlydiplomacyai" };
+            method.after = new[] { AiBridge.AiGuid };
             // Priority.Last adds to the ordering after the AI mod; among hooks with no ordering
             // constraint, this one still runs last.
             method.priority = Priority.Last;
