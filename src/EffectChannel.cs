@@ -34,7 +34,7 @@ namespace UngodlyDNOResearch
             {
                 Mode = RConfig.StackMode.Value,
                 Strength = RConfig.StackStrength.Value * (1d + potency),
-                Diminishing = Math.Min(0.99, Math.Max(0.1, (double)RConfig.DiminishingFactor.Value)),
+                Diminishing = Math.Min(0.99, Math.Max(0.1, RConfig.DiminishingFactor.Value)),
                 DamageCap = RConfig.MaxDamageBonusPct.Value / 100d,
                 RangeCap = RConfig.MaxRangeBonusPct.Value / 100d,
                 MinAttackInterval = RConfig.MinAttackIntervalPct.Value / 100d,

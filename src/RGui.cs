@@ -917,13 +917,13 @@ namespace UngodlyDNOResearch
             // Negative times show as zero. Minutes keep counting past an hour, so 90 minutes reads
             // "90m".
             var s = TimeSpan.FromSeconds(Math.Max(0f, seconds));
-            string appliedTime = "time " + (int)s.TotalMinutes + "m " + s.Seconds.ToString("00") + "s";
+            string text = "time " + (int)s.TotalMinutes + "m " + s.Seconds.ToString("00") + "s";
             if (speed > 0.01f && Math.Abs(speed - 1f) > 0.01f)
             {
                 var p = TimeSpan.FromSeconds(Math.Max(0f, seconds / speed));
-                appliedTime = appliedTime + " (" + (int)p.TotalMinutes + "m " + p.Seconds.ToString("00") + "s at your research speed)";
+                text = text + " (" + (int)p.TotalMinutes + "m " + p.Seconds.ToString("00") + "s at your research speed)";
             }
-            return appliedTime;
+            return text;
         }
 
         // ------------------------------------------------------------------ Status panel

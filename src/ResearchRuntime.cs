@@ -856,7 +856,7 @@ namespace UngodlyDNOResearch
                     }
                 }
                 // The interval is clamped to 0.1–2 s whatever the config holds.
-                yield return global::UngodlyResearchMEC.Timing.WaitForSeconds(Mathf.Clamp(RConfig.WatcherInterval.Value, 0.1f, 2f));
+                yield return Timing.WaitForSeconds(Mathf.Clamp(RConfig.WatcherInterval.Value, 0.1f, 2f));
             }
         }
 
