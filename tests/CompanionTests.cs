@@ -5,7 +5,7 @@ using Xunit;
 
 namespace UngodlyDNOResearch.Tests
 {
-    // J14, J15, J16, J19: the companion AI plug-in, game coroutines on MEC, the watcher and the front-end drivers.
+    // The companion AI plug-in, game coroutines on MEC, the watcher and the front-end drivers.
     public class CompanionTests
     {
         [Fact]

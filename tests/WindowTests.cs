@@ -4,7 +4,7 @@ using Xunit;
 
 namespace UngodlyDNOResearch.Tests
 {
-    // The settings window (issue 6) driven through the host like a player: keys, clicks, mouse, and what the screen shows.
+    // The settings window driven through the host like a player: keys, clicks, mouse, and what the screen shows.
     public class WindowTests
     {
         private const string Title = "label: Ungodly Diplomacy Research  v1.2.0";
